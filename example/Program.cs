@@ -51,20 +51,27 @@ Console.WriteLine("Next frame, still lit, the wisp is shown: " + wisp.activeSelf
 var icon = ResourcesPrefabManager.Instance.GetItemIcon(blue);
 Console.WriteLine("Icon: " + icon.rect.width + "x" + icon.rect.height);
 
-// 5. A general store in Berg, and another merchant there.
-Merchant Shop(string objectName, string holder) {
-    var go = new GameObject(objectName) { scene = new UnityEngine.SceneManagement.Scene { name = "Berg" } };
+// 5. A general store in Berg, another merchant there, and merchants in New Sirocco.
+Merchant Shop(string scene, string objectName, string holder) {
+    var go = new GameObject(objectName) { scene = new UnityEngine.SceneManagement.Scene { name = scene } };
     var merchant = go.AddComponent<Merchant>();
     merchant.HolderUID = holder;
     merchant.MerchantPouch = go.AddComponent<MerchantPouch>();
     merchant.MerchantPouch.Merchant = merchant;
     return merchant;
 }
-var store = Shop("GeneralMerchant_Dialogue", "FU5328pcz025ME9tVRYP7g");
-var other = Shop("Blacksmith_Dialogue", "a-blacksmith-uid");
+var store = Shop("Berg", "GeneralMerchant_Dialogue", "FU5328pcz025ME9tVRYP7g");
+var other = Shop("Berg", "Blacksmith_Dialogue", "a-blacksmith-uid");
 string Stock() { return string.Join(", ", ids.Select(id => store.MerchantPouch.GetItemsFromID(id).Count)); }
 Console.WriteLine("Blue wisp price at the general store: " + blue.GetBuyValue(character, store, false)
     + ", at another merchant: " + blue.GetBuyValue(character, other, false));
+const string siroccoId = "9AIXwwQGCkuX3T0ZOCSbfQ";
+var sirocco = Shop("NewSirocco", "Merchant", siroccoId);
+sirocco.transform.SetParent(new GameObject("GeneralMerchant_Dialogue").transform, false);
+Console.WriteLine("New Sirocco: its id under GeneralMerchant_Dialogue " + blue.GetBuyValue(character, sirocco, false)
+    + ", its id elsewhere " + blue.GetBuyValue(character, Shop("NewSirocco", "Merchant", siroccoId), false)
+    + ", another id as GeneralMerchant_Dialogue "
+    + blue.GetBuyValue(character, Shop("NewSirocco", "GeneralMerchant_Dialogue", "another-uid"), false));
 store.OnReceiveConfirmStartShopping(true, character);
 Console.WriteLine("Stock after OnReceiveConfirmStartShopping: " + Stock());
 var config = Path.Combine(BepInEx.Paths.ConfigPath, "ralnelin.wisplantern.cfg");

@@ -215,7 +215,7 @@ public sealed class WispLantern : BaseUnityPlugin {
                 return id == "i55dlUkx-Eqz9tpYmtRiyQ" || id == "PMWNwz0r30SMRb-kx3WavA" ||
                     id == "L6BrQy5mF0uaMWE0FEpiVg";
             case "NewSirocco":
-                if (id == "9AIXwwQGCkuX3T0ZOCSbfQ") return true;
+                if (id != "9AIXwwQGCkuX3T0ZOCSbfQ") return false;
                 break;
             default:
                 return false;
