@@ -10,7 +10,6 @@ namespace SideLoader {
         public void GenerateDrop(Transform container) {
             var prefab = ResourcesPrefabManager.Instance.GetItemPrefab(DroppedItemID);
             var target = container.GetComponent<ItemContainer>();
-            if (!prefab || !target) return;
             for (int n = new System.Random().Next(MinQty, MaxQty + 1); n > 0; n--) {
                 var item = Object.Instantiate(prefab);
                 item.ParentContainer = target;
