@@ -9,8 +9,8 @@ using UnityEngine;
 namespace BepInEx {
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class BepInPlugin : Attribute {
-        public readonly string GUID, Name, Version;
-        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = Version; }
+        public readonly string GUID, Name;
+        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
