@@ -46,6 +46,12 @@ visual.Light(false, false);
 Console.WriteLine("After Light(false) the wisp is shown: " + wisp.activeSelf);
 Engine.RunFrame(.1f);
 Console.WriteLine("Next frame, still lit, the wisp is shown: " + wisp.activeSelf);
+visual.m_item = plain;
+Engine.RunFrame(.1f);
+Console.WriteLine("m_item changed to a plain lantern; after Update the stock model is hidden: " + stock.forceRenderingOff);
+visual.SetLinkedItem(blue);
+UnityEngine.Object.Destroy(visual.GetComponent<WispFloat>());
+Console.WriteLine("WispFloat destroyed: stock model hidden " + stock.forceRenderingOff + ", wisp freed " + !wisp);
 
 // 4. The inventory asks for the icon.
 var icon = ResourcesPrefabManager.Instance.GetItemIcon(blue);

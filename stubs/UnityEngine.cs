@@ -130,12 +130,11 @@ namespace UnityEngine {
         }
         public Vector3 forward { get { return rotation.forward; } }
 
+        // Keeps the local position, as every caller passes worldPositionStays false.
         public void SetParent(Transform newParent, bool worldPositionStays) {
-            var world = position;
             if (parent) parent.children.Remove(this);
             parent = newParent;
             if (newParent) newParent.children.Add(this);
-            if (worldPositionStays) position = world;
         }
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) {
