@@ -259,7 +259,7 @@ namespace UnityEngine {
     }
 
     public enum TextureFormat { RGBA32 = 4 }
-    public enum TextureWrapMode { Repeat, Clamp }
+    public enum TextureWrapMode { Clamp = 1 }
 
     public class Texture2D : Object {
         public int width, height;
@@ -285,7 +285,7 @@ namespace UnityEngine {
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
     }
 
-    public enum SpriteMeshType { FullRect, Tight }
+    public enum SpriteMeshType { FullRect = 1 }
 
     public class Sprite : Object {
         public Rect rect;
@@ -329,7 +329,7 @@ namespace UnityEngine {
 
 namespace UnityEngine.Rendering {
     [Flags] public enum MeshUpdateFlags { Default = 0, DontRecalculateBounds = 8 }
-    public enum ShadowCastingMode { Off, On }
+    public enum ShadowCastingMode { Off }
 }
 
 namespace UnityEngine.SceneManagement {
