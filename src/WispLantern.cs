@@ -166,32 +166,32 @@ public sealed class WispLantern : BaseUnityPlugin {
     }
 
     private static void AfterLink(ItemLanternVisual __instance, Item __0) {
-        var float3 = __instance.GetComponent<WispFloat>();
+        var wispFloat = __instance.GetComponent<WispFloat>();
         if (!__0 || !IsWisp(__0.ItemID)) {
-            if (float3) float3.Unbind();
+            if (wispFloat) wispFloat.Unbind();
             return;
         }
-        if (!float3) float3 = __instance.gameObject.AddComponent<WispFloat>();
-        float3.Bind(__instance, __0);
+        if (!wispFloat) wispFloat = __instance.gameObject.AddComponent<WispFloat>();
+        wispFloat.Bind(__instance, __0);
     }
 
     private static void RefreshBinding(ItemLanternVisual __instance, Item ___m_item) {
-        var float3 = __instance.GetComponent<WispFloat>();
+        var wispFloat = __instance.GetComponent<WispFloat>();
         if (!___m_item || !IsWisp(___m_item.ItemID)) {
             // Checking HasBinding keeps this per-frame path from restoring the stock renderers and
             // light again on every Update.
-            if (float3 && float3.HasBinding) float3.Unbind();
+            if (wispFloat && wispFloat.HasBinding) wispFloat.Unbind();
             return;
         }
         // Runs after every Update, so a changed m_item is rebound even when SetLinkedItem was not
         // the path that changed it.
-        if (!float3 || !float3.IsBoundTo(__instance, ___m_item))
+        if (!wispFloat || !wispFloat.IsBoundTo(__instance, ___m_item))
             AfterLink(__instance, ___m_item);
     }
 
     private static void AfterLight(ItemLanternVisual __instance, bool __0) {
-        var float3 = __instance.GetComponent<WispFloat>();
-        if (float3) float3.SetLit(__0);
+        var wispFloat = __instance.GetComponent<WispFloat>();
+        if (wispFloat) wispFloat.SetLit(__0);
     }
 
     private static bool UseIcon(Item __0, ref Sprite __result) {
