@@ -139,14 +139,14 @@ public sealed class WispLantern : BaseUnityPlugin {
                 // All UVs are zero, so colour comes from vertex colours and the material colour.
                 mesh.uv = new Vector2[vertices.Length];
                 var colors = new Color32[vertices.Length];
-                float dropStart = 0;
+                float dropEnd = 0;
                 if (material == 1) {
-                    foreach (var v in vertices) dropStart = Mathf.Max(dropStart, -v.z);
+                    foreach (var v in vertices) dropEnd = Mathf.Max(dropEnd, -v.z);
                 }
                 for (i = 0; i < vertices.Length; i++) {
                     // Core parts are fully opaque. Tail alpha fades from 255 at z 0 to 0 at the
-                    // lowest point. Example: dropStart .2, z -.1 gives glow .5, alpha 127.
-                    float glow = material == 0 ? 1f : 1f - Mathf.Clamp01(-vertices[i].z / dropStart);
+                    // lowest point. Example: dropEnd .2, z -.1 gives glow .5, alpha 127.
+                    float glow = material == 0 ? 1f : 1f - Mathf.Clamp01(-vertices[i].z / dropEnd);
                     colors[i] = new Color32(255, 255, 255, (byte)(255f * glow));
                 }
                 mesh.colors32 = colors;
@@ -295,7 +295,7 @@ public sealed class WispFloat : MonoBehaviour {
     private Vector3 stockLightPosition;
     private Color stockLightColor;
     private Renderer[] stockRenderers;
-    private bool[] stockVisibility;
+    private bool[] stockRenderingOff;
     private GameObject wisp;
     private Material core;
     private Material vapor;
@@ -364,9 +364,9 @@ public sealed class WispFloat : MonoBehaviour {
             item = linked;
             lanternLight = visual.LanternLight;
             stockRenderers = visual.GetComponentsInChildren<Renderer>(true);
-            stockVisibility = new bool[stockRenderers.Length];
+            stockRenderingOff = new bool[stockRenderers.Length];
             for (int i = 0; i < stockRenderers.Length; i++) {
-                stockVisibility[i] = stockRenderers[i].forceRenderingOff;
+                stockRenderingOff[i] = stockRenderers[i].forceRenderingOff;
                 stockRenderers[i].forceRenderingOff = true;
             }
             if (lanternLight) {
@@ -483,11 +483,11 @@ public sealed class WispFloat : MonoBehaviour {
             for (int i = 0; i < stockRenderers.Length; i++) {
                 // Destroyed renderers are skipped. The indexes match because both arrays were
                 // built together in Bind.
-                if (stockRenderers[i]) stockRenderers[i].forceRenderingOff = stockVisibility[i];
+                if (stockRenderers[i]) stockRenderers[i].forceRenderingOff = stockRenderingOff[i];
             }
         }
         stockRenderers = null;
-        stockVisibility = null;
+        stockRenderingOff = null;
         item = null;
         lanternLight = null;
     }
