@@ -91,10 +91,9 @@ public sealed class WispLantern : BaseUnityPlugin {
         harmony.Patch(updateMethod, postfix: Hook("RefreshBinding"));
         var lightMethod = AccessTools.Method(typeof(ItemLanternVisual), "Light", new[] { typeof(bool), typeof(bool) });
         harmony.Patch(lightMethod, postfix: Hook("AfterLight"));
-        // 800 is Harmony's Priority.First, so this prefix runs ahead of other prefixes, and
-        // returning false skips the original lookup.
+        // This prefix runs ahead of other prefixes, and returning false skips the original lookup.
         harmony.Patch(AccessTools.Method(typeof(ResourcesPrefabManager), "GetItemIcon", new[] { typeof(Item) }),
-            prefix: Hook("UseIcon", 800));
+            prefix: Hook("UseIcon", Priority.First));
         harmony.Patch(AccessTools.Method(typeof(Item), "GetBuyValue", new[] { typeof(Character), typeof(Merchant), typeof(bool) }),
             postfix: Hook("SetPrice"));
         harmony.Patch(AccessTools.Method(typeof(MerchantPouch), "RefreshInventory", new[] { typeof(Dropable) }),
@@ -105,10 +104,9 @@ public sealed class WispLantern : BaseUnityPlugin {
     }
 
     /// <summary>
-    /// Patch methods are found by name, so renaming one means changing its Hook string. A priority
-    /// of 0 is Harmony's Priority.Last.
+    /// Patch methods are found by name, so renaming one means changing its Hook string.
     /// </summary>
-    private static HarmonyMethod Hook(string name, int priority = 0) {
+    private static HarmonyMethod Hook(string name, int priority = Priority.Last) {
         return new HarmonyMethod(typeof(WispLantern), name) { priority = priority };
     }
 
