@@ -127,12 +127,11 @@ public sealed class WispLantern : BaseUnityPlugin {
                 var vertices = new Vector3[reader.ReadInt32()];
                 var triangles = new int[reader.ReadInt32()];
                 var normals = new Vector3[vertices.Length];
-                int i;
-                for (i = 0; i < vertices.Length; i++) {
+                for (int i = 0; i < vertices.Length; i++) {
                     vertices[i] = new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
                     normals[i] = new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
                 }
-                for (i = 0; i < triangles.Length; i++) triangles[i] = reader.ReadInt32();
+                for (int i = 0; i < triangles.Length; i++) triangles[i] = reader.ReadInt32();
                 var mesh = new Mesh { name = "Wisp " + m, vertices = vertices, normals = normals };
                 // All UVs are zero, so colour comes from vertex colours and the material colour.
                 mesh.uv = new Vector2[vertices.Length];
@@ -141,7 +140,7 @@ public sealed class WispLantern : BaseUnityPlugin {
                 if (material == 1) {
                     foreach (var v in vertices) dropEnd = Mathf.Max(dropEnd, -v.z);
                 }
-                for (i = 0; i < vertices.Length; i++) {
+                for (int i = 0; i < vertices.Length; i++) {
                     // Core parts are fully opaque. Tail alpha fades from 255 at z 0 to 0 at the
                     // lowest point. Example: dropEnd .2, z -.1 gives glow .5, alpha 127.
                     float glow = material == 0 ? 1f : 1f - Mathf.Clamp01(-vertices[i].z / dropEnd);
@@ -200,7 +199,7 @@ public sealed class WispLantern : BaseUnityPlugin {
 
     private static bool IsGeneralStore(Merchant merchant) {
         if (!merchant) return false;
-        string id = (string)merchant.HolderUID;
+        string id = merchant.HolderUID;
         switch (merchant.gameObject.scene.name) {
             case "CierzoNewTerrain":
                 return id == "jFw7BReLDkW6NT5msHloig";
@@ -264,7 +263,7 @@ public sealed class WispLantern : BaseUnityPlugin {
 
     private static void SeedShop(Merchant __instance, bool __0, Character __1) {
         if (!__0 || !__1 || PhotonNetwork.isNonMasterClientInRoom || !IsGeneralStore(__instance)) return;
-        var pouch = __instance.MerchantPouch as MerchantPouch;
+        var pouch = __instance.MerchantPouch;
         var host = CharacterManager.Instance.GetWorldHostCharacter();
         if (!pouch || !host) return;
         string session = (string)host.UID + ":" + __instance.gameObject.scene.name + ":" + (string)__instance.HolderUID;
